@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using NorleTro.Wpf.Models;
 using NorleTro.Wpf.Services;
 using NorleTro.Wpf.Ui;
+using NorleTro.Wpf.ViewModels;
 
 namespace NorleTro.Wpf.Views;
 
