@@ -214,6 +214,7 @@ public sealed class Store
             {
                 review.SignoffAt = run.FinishedAt;
                 if (review.ApprovedBy.Length > 0) review.ApprovedAt = run.FinishedAt.Value.AddHours(2);
+                if (review.ReopenedBy.Length > 0) review.ReopenedAt = run.FinishedAt.Value.AddHours(2);
             }
         }
         foreach (var award in store.Awards) award.AwardedAt = now.AddDays(-1);

@@ -53,6 +53,7 @@ public static class StubServer
         });
 
         MapAuth(app, store);
+        MapCases.Map(app, store);
         return app;
     }
 

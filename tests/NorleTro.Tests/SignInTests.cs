@@ -5,14 +5,8 @@ using NorleTro.Wpf.Services;
 namespace NorleTro.Tests;
 
 /// <summary>LoginWindow's three steps and MainWindow's sign-out, through ApiClient and AppState.</summary>
-[Collection("stand-in")]
-public sealed class SignInTests
+public sealed class SignInTests : StandInTest
 {
-    private readonly StandIn _server;
-    private readonly ApiClient _api = ApiClient.Instance;
-
-    public SignInTests(StandIn server) => _server = server;
-
     [Fact]
     public async Task Tester_signs_in_with_a_password_and_gets_no_admin_sections()
     {
@@ -29,19 +23,19 @@ public sealed class SignInTests
     [Fact]
     public async Task Admin_needs_the_current_authenticator_code()
     {
-        var login = await _api.LoginAsync(Flows.Admin, Flows.AdminPassword);
+        var login = await Api.LoginAsync(Flows.Admin, Flows.AdminPassword);
         Assert.True(login.Data.MfaRequired);
         Assert.NotEmpty(login.Data.Ticket);
 
         var good = Totp.Code(Flows.AdminSecret, DateTimeOffset.UtcNow);
-        var wrong = await _api.MfaAsync(login.Data.Ticket, ((int.Parse(good) + 500_000) % 1_000_000).ToString("D6"));
+        var wrong = await Api.MfaAsync(login.Data.Ticket, ((int.Parse(good) + 500_000) % 1_000_000).ToString("D6"));
         Assert.True(wrong.Ok);
         Assert.False(wrong.Data.Ok);
         Assert.NotEmpty(wrong.Data.Detail);
 
-        var right = await _api.MfaAsync(login.Data.Ticket, good);
+        var right = await Api.MfaAsync(login.Data.Ticket, good);
         Assert.True(right.Data.Ok);
-        var who = await _api.WhoAmIAsync();
+        var who = await Api.WhoAmIAsync();
         AppState.Me = who.Data;
         Assert.True(who.Data.IsSignedIn);
         Assert.True(AppState.IsAdmin);
@@ -50,13 +44,13 @@ public sealed class SignInTests
     [Fact]
     public async Task Refusals_come_back_in_the_body_not_as_transport_errors()
     {
-        var wrong = await _api.LoginAsync(Flows.Tom, "not-the-password");
+        var wrong = await Api.LoginAsync(Flows.Tom, "not-the-password");
         Assert.True(wrong.Ok);
         Assert.Equal(200, wrong.Status);
         Assert.False(wrong.Data.Ok);
         Assert.Equal("Wrong email or password.", wrong.Data.Detail);
 
-        var setup = await _api.LoginAsync("sam@norletro.test", "setup-pass");
+        var setup = await Api.LoginAsync("sam@norletro.test", "setup-pass");
         Assert.True(setup.Data.SetupRequired);
         Assert.False(setup.Data.MfaRequired);
         Assert.Empty(setup.Data.Token);
@@ -67,14 +61,14 @@ public sealed class SignInTests
     {
         Assert.Null(await Flows.SignInAsync(Flows.Tess, Flows.TesterPassword));
 
-        var restarted = new ApiClient(_server.BaseUrl);
+        var restarted = new ApiClient(BaseUrl);
         Assert.True(restarted.LoadPersistedSession());
         var me = await restarted.WhoAmIAsync();
         Assert.True(me.Ok);
         Assert.Equal(Flows.Tess, me.Data.Email);
 
         restarted.ForgetSession();
-        Assert.False(new ApiClient(_server.BaseUrl).LoadPersistedSession());
+        Assert.False(new ApiClient(BaseUrl).LoadPersistedSession());
         var after = await restarted.WhoAmIAsync();
         Assert.False(after.Ok);
         Assert.Equal(401, after.Status);
@@ -85,17 +79,17 @@ public sealed class SignInTests
     public async Task After_sign_out_the_old_token_is_refused()
     {
         Assert.Null(await Flows.SignInAsync(Flows.Tom, Flows.TesterPassword));
-        var sameSession = new ApiClient(_server.BaseUrl);
+        var sameSession = new ApiClient(BaseUrl);
         Assert.True(sameSession.LoadPersistedSession());
 
         // MainWindow.SignOut_Click, in its order.
-        await _api.LogoutAsync();
-        _api.ForgetSession();
+        await Api.LogoutAsync();
+        Api.ForgetSession();
         AppState.Me = new WhoAmI();
 
         Assert.Equal(401, (await sameSession.WhoAmIAsync()).Status);
-        Assert.Equal(401, (await _api.WhoAmIAsync()).Status);
-        Assert.False(_api.LoadPersistedSession());
+        Assert.Equal(401, (await Api.WhoAmIAsync()).Status);
+        Assert.False(Api.LoadPersistedSession());
     }
 
     [Fact]

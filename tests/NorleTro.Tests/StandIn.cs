@@ -2,40 +2,45 @@ using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using NorleTro.Stub;
+using NorleTro.Wpf.Models;
+using NorleTro.Wpf.Services;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace NorleTro.Tests;
 
 /// <summary>
-/// Starts the server stand-in on 127.0.0.1 at a free port and points API_BASE_URL at it before
-/// ApiClient.Instance is first read. Every test class shares it and runs one at a time, since the
-/// client holds one session.
+/// Each test gets a freshly seeded stand-in on 127.0.0.1, always at the same free port, which
+/// API_BASE_URL points at before ApiClient.Instance is first read. Tests run one at a time, since
+/// the client holds one session.
 /// </summary>
-public sealed class StandIn : IAsyncLifetime
+public abstract class StandInTest : IAsyncLifetime
 {
+    protected static readonly string BaseUrl;
+
     private WebApplication? _app;
 
-    public string BaseUrl { get; private set; } = "";
-
-    public async Task InitializeAsync()
+    static StandInTest()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        BaseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
         probe.Stop();
-
-        BaseUrl = $"http://127.0.0.1:{port}/";
         Environment.SetEnvironmentVariable("API_BASE_URL", BaseUrl);
+    }
+
+    protected static ApiClient Api => ApiClient.Instance;
+
+    public async Task InitializeAsync()
+    {
         _app = StubServer.Create(new[] { "--urls", BaseUrl });
         await _app.StartAsync();
+        Api.ForgetSession();
+        AppState.Me = new WhoAmI();
     }
 
     public async Task DisposeAsync()
     {
         if (_app is not null) await _app.DisposeAsync();
     }
-}
-
-[CollectionDefinition("stand-in")]
-public sealed class StandInCollection : ICollectionFixture<StandIn>
-{
 }
