@@ -54,6 +54,7 @@ public static class StubServer
 
         MapAuth(app, store);
         MapCases.Map(app, store);
+        MapPlans.Map(app, store);
         return app;
     }
 

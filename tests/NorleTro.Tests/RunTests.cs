@@ -41,6 +41,9 @@ public sealed class RunTests : StandInTest
         var report = (await Api.RunAsync(run.Id)).Data;
         Assert.Equal(new[] { "pass", "fail", "skip" }, report.Steps.Select(s => s.Result!.Status));
         Assert.Equal(1, report.BugsCreated);
+        var bug = (await Api.IssuesAsync("open", "shop-web", "medium")).Data.Issues[0];
+        Assert.Equal(("TC-0002 step 2 failed: Add to cart", "The badge shows 2", Flows.Tom), (bug.Title, bug.Actual, bug.Reporter));
+        Assert.Equal("badge.png", Assert.Single(bug.Evidence));
         // A failed case stays in the tester's queue.
         Assert.Contains((await Api.MyWorkAsync()).Data.Items, i => i.FeatureId == 2 && i.Status == "failed");
     }
