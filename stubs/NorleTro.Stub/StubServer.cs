@@ -55,6 +55,7 @@ public static class StubServer
         MapAuth(app, store);
         MapCases.Map(app, store);
         MapPlans.Map(app, store);
+        MapAdmin.Map(app, store);
         return app;
     }
 
