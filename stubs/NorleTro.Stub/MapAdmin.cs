@@ -46,8 +46,8 @@ public static class MapAdmin
             if (AdminOnly(ctx) is { } refused) return refused;
             var since = DateTimeOffset.UtcNow.AddDays(-(days ?? 30));
             var items = store.Reviews.OrderByDescending(r => r.Id)
-                .Select(r => (review: r, run: store.Runs.First(x => x.Id == r.RunId), c: MapCases.CaseOf(store, r)))
-                .Where(x => x.run.StartedAt >= since && Is(tester, x.run.Tester) && Is(app, x.c.App) && Is(status, x.review.Status))
+                .Select(r => (review: r, run: store.RunOf(r), c: store.CaseOf(r.FeatureId)))
+                .Where(x => x.run.StartedAt >= since && Matches(tester, x.run.Tester) && Matches(app, x.c.App) && Matches(status, x.review.Status))
                 .Select(x => new
                 {
                     review_id = x.review.Id, feature_id = x.c.Id, x.c.TcNo, x.c.Name, x.c.App, x.c.Priority, x.run.Tester,
@@ -107,7 +107,7 @@ public static class MapAdmin
             var since = DateTimeOffset.UtcNow.AddDays(-(body.Days ?? 30));
             var scope = body.ReviewIds is { } ids
                 ? store.Reviews.Where(r => ids.Contains(r.Id))
-                : store.Reviews.Where(r => r.SignoffAt >= since && Is(body.Tester, r.SignoffBy));
+                : store.Reviews.Where(r => r.SignoffAt >= since && Matches(body.Tester, r.SignoffBy));
             var reassigned = new List<object>();
             var approved = 0;
             foreach (var review in scope.Where(r => r.Status == "signed_off").ToList())
@@ -145,7 +145,7 @@ public static class MapAdmin
                     app = a.Id,
                     a.Name,
                     tally = Tally(store.Cases.Where(c => c.App == a.Id).ToList()),
-                    pass_rate_pct = PassRate(finished.Where(r => store.Cases.First(c => c.Id == r.FeatureId).App == a.Id).ToList()),
+                    pass_rate_pct = PassRate(finished.Where(r => store.CaseOf(r.FeatureId).App == a.Id).ToList()),
                 }).OrderBy(x => x.tally.CoveragePct).Select(x => new
                 {
                     x.app, x.Name, x.tally.Total, x.tally.Approved, x.tally.Failed, x.tally.ToTest, x.tally.CoveragePct, x.pass_rate_pct,
@@ -195,8 +195,6 @@ public static class MapAdmin
         });
     }
 
-    private static bool Is(string? wanted, string value) => string.IsNullOrWhiteSpace(wanted) || wanted == value;
-
     private static int Verdicts(Run run, string verdict) => run.Steps.Count(s => s.Result?.Status == verdict);
 
     private static double? PassRate(List<Run> finished) =>
@@ -216,8 +214,8 @@ public static class MapAdmin
     /// <summary>The first of the gate's checks that this sign-off fails, or null when it passes them all.</summary>
     private static string? GateReason(Store store, Review review)
     {
-        var run = store.Runs.First(r => r.Id == review.RunId);
-        var c = MapCases.CaseOf(store, review);
+        var run = store.RunOf(review);
+        var c = store.CaseOf(review.FeatureId);
         if (run.Steps.Any(s => string.IsNullOrEmpty(s.Result?.Status))) return "incomplete";
         if (run.Steps.Count > 0 && run.Steps.All(s => s.Result!.Status == "skip")) return "all_skipped";
         if (c.TestSteps.All(s => string.IsNullOrWhiteSpace(s.Action) && string.IsNullOrWhiteSpace(s.Expected))) return "placeholder";
@@ -234,10 +232,10 @@ public static class MapAdmin
     private static void Approve(Store store, Review review, string by, string note)
     {
         var now = DateTimeOffset.UtcNow;
-        var c = MapCases.CaseOf(store, review);
+        var c = store.CaseOf(review.FeatureId);
         (review.Status, review.ApprovedBy, review.ApprovedAt, review.ApprovalNote) = ("approved", by, now, note);
         c.CurrentStatus = "approved";
-        var run = store.Runs.First(r => r.Id == review.RunId);
+        var run = store.RunOf(review);
         (run.AdminStatus, run.AdminBy) = ("approved", by);
         store.Awards.Add(new Award
         {
@@ -251,8 +249,8 @@ public static class MapAdmin
     private static void SendBack(Store store, Review review, string by, string note, string status)
     {
         (review.Status, review.ReopenedBy, review.ReopenedAt, review.ReopenNote) = (status, by, DateTimeOffset.UtcNow, note);
-        MapCases.CaseOf(store, review).CurrentStatus = "retest";
-        var run = store.Runs.First(r => r.Id == review.RunId);
+        store.CaseOf(review.FeatureId).CurrentStatus = "retest";
+        var run = store.RunOf(review);
         (run.AdminStatus, run.AdminBy) = (status, by);
         foreach (var plan in store.Plans.Where(p => p.ClosedAt is not null && p.Members.Contains(review.FeatureId)))
         {

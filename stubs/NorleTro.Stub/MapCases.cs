@@ -102,7 +102,7 @@ public static class MapCases
                     reopened = Count("reopened"),
                     rejected = Count("rejected"),
                 },
-                reopened = mine.Where(r => r.Status is "reopened" or "rejected" && CaseOf(store, r).CurrentStatus == "retest")
+                reopened = mine.Where(r => r.Status is "reopened" or "rejected" && store.CaseOf(r.FeatureId).CurrentStatus == "retest")
                     .Select(r => SummaryRow(store, r)),
                 my_approved = mine.Where(r => r.Status == "approved").Select(r => SummaryRow(store, r)),
             });
@@ -116,9 +116,7 @@ public static class MapCases
         });
     }
 
-    public static Case CaseOf(Store store, Review r) => store.Cases.First(c => c.Id == r.FeatureId);
-
-    public static Review? LatestReview(Store store, int featureId) =>
+    private static Review? LatestReview(Store store, int featureId) =>
         store.Reviews.Where(r => r.FeatureId == featureId && r.Status != "pending").MaxBy(r => r.Id);
 
     /// <summary>A day's working minutes are its runs' durations; idle is the rest of the span they cover.</summary>
@@ -131,9 +129,9 @@ public static class MapCases
         return (Math.Round(active), Math.Round(Math.Max(0, span - active)));
     }
 
-    public static object RunJson(Store store, Run r)
+    private static object RunJson(Store store, Run r)
     {
-        var c = store.Cases.First(x => x.Id == r.FeatureId);
+        var c = store.CaseOf(r.FeatureId);
         return new
         {
             r.Id, tc = new { feature_id = c.Id, c.TcNo }, suite_id = c.TcNo, suite_name = c.Name, c.App, r.Status,
@@ -143,7 +141,7 @@ public static class MapCases
 
     private static object RunSummary(Store store, Run r)
     {
-        var c = store.Cases.First(x => x.Id == r.FeatureId);
+        var c = store.CaseOf(r.FeatureId);
         return new
         {
             r.Id, suite_id = c.TcNo, suite_name = c.Name, c.App, r.Status, r.Tester, r.StartedAt, r.AdminStatus,
@@ -161,15 +159,13 @@ public static class MapCases
 
     private static object SummaryRow(Store store, Review r)
     {
-        var c = CaseOf(store, r);
+        var c = store.CaseOf(r.FeatureId);
         return new
         {
             feature_id = c.Id, c.TcNo, feature_name = c.Name, c.App, r.ReopenNote, r.ReopenedBy, r.ReopenedAt,
             r.ApprovedBy, r.ApprovedAt,
         };
     }
-
-    private static bool Matches(string? wanted, string value) => string.IsNullOrWhiteSpace(wanted) || wanted == value;
 
     /// <summary>A verdict, or a draft (no status) that keeps the verdict already given.</summary>
     private static IResult Record(Store store, int id, int index, string? status, StepBody body)
@@ -192,7 +188,7 @@ public static class MapCases
     {
         if (store.Runs.FirstOrDefault(r => r.Id == id) is not { } run) return Refuse(404, $"There is no run {id}.");
         if (run.Status != "in_progress") return Refuse(409, "This run is already finished.");
-        var c = store.Cases.First(x => x.Id == run.FeatureId);
+        var c = store.CaseOf(run.FeatureId);
         var now = DateTimeOffset.UtcNow;
         var failed = run.Steps.Select((s, i) => (s, i)).Where(x => x.s.Result?.Status == "fail").ToList();
         run.FinishedAt = now;

@@ -101,7 +101,7 @@ public static class MapPlans
         app.MapGet("/api/issues", (string? status, string? app, string? severity) =>
             Results.Ok(new
             {
-                issues = store.Bugs.Where(b => Is(status, b.Status) && Is(app, b.App) && Is(severity, b.Severity))
+                issues = store.Bugs.Where(b => Matches(status, b.Status) && Matches(app, b.App) && Matches(severity, b.Severity))
                     .OrderByDescending(b => b.Id),
             }));
 
@@ -144,8 +144,6 @@ public static class MapPlans
 
     private static List<Case> Members(Store store, Plan plan) =>
         store.Cases.Where(c => plan.Members.Contains(c.Id)).ToList();
-
-    private static bool Is(string? wanted, string value) => string.IsNullOrWhiteSpace(wanted) || wanted == value;
 
     private static string Human(double minutes)
     {

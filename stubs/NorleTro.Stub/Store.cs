@@ -225,6 +225,10 @@ public sealed class Store
     public User? UserBy(string email) =>
         Users.FirstOrDefault(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
 
+    public Case CaseOf(int featureId) => Cases.First(c => c.Id == featureId);
+
+    public Run RunOf(Review review) => Runs.First(r => r.Id == review.RunId);
+
     public string AppName(string id) =>
         Groups.SelectMany(g => g.Apps).FirstOrDefault(a => a.Id == id)?.Name ?? id;
 

@@ -67,6 +67,9 @@ public static class StubServer
     public static IResult? AdminOnly(HttpContext ctx) =>
         Me(ctx).Role == "admin" ? null : Refuse(403, "This needs an admin account.");
 
+    /// <summary>A blank filter matches every value.</summary>
+    public static bool Matches(string? wanted, string value) => string.IsNullOrWhiteSpace(wanted) || wanted == value;
+
     /// <summary>The cases a plan with this scope holds; an empty list means any value.</summary>
     public static List<Case> Scope(Store store, List<string> apps, List<string> priorities, List<string> platforms) =>
         store.Cases.Where(c => (apps.Count == 0 || apps.Contains(c.App))
