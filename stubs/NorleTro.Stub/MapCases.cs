@@ -102,8 +102,9 @@ public static class MapCases
                     reopened = Count("reopened"),
                     rejected = Count("rejected"),
                 },
+                // Newest first, so each case in retest is listed once, with its latest send-back.
                 reopened = mine.Where(r => r.Status is "reopened" or "rejected" && store.CaseOf(r.FeatureId).CurrentStatus == "retest")
-                    .Select(r => SummaryRow(store, r)),
+                    .DistinctBy(r => r.FeatureId).Select(r => SummaryRow(store, r)),
                 my_approved = mine.Where(r => r.Status == "approved").Select(r => SummaryRow(store, r)),
             });
         });

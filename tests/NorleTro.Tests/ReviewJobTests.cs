@@ -96,6 +96,22 @@ public sealed class ReviewJobTests : StandInTest
     }
 
     [Fact]
+    public async Task A_case_sent_back_twice_is_listed_once_on_the_dashboard_with_its_latest_note()
+    {
+        await SignOffAsync(Flows.Tess, 5, "pass", "report.csv");
+        Assert.Null(await Flows.SignInAdminAsync());
+        var review = (await Api.TesterWorkAsync(Flows.Tess, "", "signed_off", 30)).Data.Items.Single();
+        await Api.ApproveReviewAsync(review.ReviewId, "The header row is still missing.", true);
+
+        Assert.Null(await Flows.SignInAsync(Flows.Tess, Flows.TesterPassword));
+        var summary = (await Api.ReviewsSummaryAsync()).Data;
+
+        Assert.Equal(2, summary.Me.Rejected);
+        var reopened = Assert.Single(summary.Reopened);
+        Assert.Equal(("TC-0005", "The header row is still missing."), (reopened.TcNo, reopened.ReopenNote));
+    }
+
+    [Fact]
     public async Task Bulk_approve_approves_what_it_can_and_says_why_the_rest_failed()
     {
         Assert.Null(await Flows.SignInAdminAsync());
