@@ -79,10 +79,7 @@ public static class MapCases
         app.MapGet("/api/my-work", (HttpContext ctx) =>
         {
             var me = Me(ctx).Email;
-            var retest = store.Cases.Where(c => c.CurrentStatus == "retest")
-                .Select(c => (c, sentBack: LatestReview(store, c.Id)))
-                .Where(x => x.sentBack?.SignoffBy == me)
-                .Select(x => WorkItem(x.c, x.sentBack)).ToList();
+            var retest = SentBackTo(store, me).Select(r => WorkItem(store.CaseOf(r.FeatureId), r)).ToList();
             var assigned = store.Cases.Where(c => c.Assignee == me && c.CurrentStatus is "untested" or "failed")
                 .Select(c => WorkItem(c, null)).ToList();
             return Results.Ok(new { counts = new { retest = retest.Count, assigned = assigned.Count }, items = retest.Concat(assigned) });
@@ -102,9 +99,7 @@ public static class MapCases
                     reopened = Count("reopened"),
                     rejected = Count("rejected"),
                 },
-                // Newest first, so each case in retest is listed once, with its latest send-back.
-                reopened = mine.Where(r => r.Status is "reopened" or "rejected" && store.CaseOf(r.FeatureId).CurrentStatus == "retest")
-                    .DistinctBy(r => r.FeatureId).Select(r => SummaryRow(store, r)),
+                reopened = SentBackTo(store, Me(ctx).Email).OrderByDescending(r => r.Id).Select(r => SummaryRow(store, r)),
                 my_approved = mine.Where(r => r.Status == "approved").Select(r => SummaryRow(store, r)),
             });
         });
@@ -117,8 +112,14 @@ public static class MapCases
         });
     }
 
-    private static Review? LatestReview(Store store, int featureId) =>
-        store.Reviews.Where(r => r.FeatureId == featureId && r.Status != "pending").MaxBy(r => r.Id);
+    /// <summary>
+    /// The latest ruling on each case in retest that sent back this tester's sign-off, so My Work and
+    /// the dashboard list each such case once, with the same note.
+    /// </summary>
+    private static IEnumerable<Review> SentBackTo(Store store, string tester) =>
+        store.Cases.Where(c => c.CurrentStatus == "retest")
+            .Select(c => store.Reviews.Where(r => r.FeatureId == c.Id && r.Status != "pending").MaxBy(r => r.Id))
+            .Where(r => r?.SignoffBy == tester).Select(r => r!);
 
     /// <summary>A day's working minutes are its runs' durations; idle is the rest of the span they cover.</summary>
     public static (double Active, double Idle) Minutes(IReadOnlyCollection<Run> runs)
