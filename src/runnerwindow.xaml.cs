@@ -264,16 +264,16 @@ public partial class RunnerWindow
     /// Syncs the on-screen step to the server. A verdicted step records afresh
     /// (verdict + note together); an unverdicted one autosaves its draft only when
     /// the tester has actually typed something, so a step passed over untouched
-    /// stays blank rather than getting an empty "note".
+    /// stays blank rather than getting an empty "note". Returns false only when a save failed.
     /// </summary>
-    private async Task SyncCurrentAsync()
+    private async Task<bool> SyncCurrentAsync()
     {
-        if (_current < 0 || _current >= _steps.Count) return;
+        if (_current < 0 || _current >= _steps.Count) return true;
         var step = _steps[_current];
         step.Note = NoteBox.Text;
         step.Evidence = EvidenceBox.Text;
         // Nothing changed since the last successful send, so no call is made.
-        if (step.Note == step.SentNote && step.Evidence == step.SentEvidence) return;
+        if (step.Note == step.SentNote && step.Evidence == step.SentEvidence) return true;
 
         ApiResult<OkResp>? result;
         if (step.HasVerdict)
@@ -288,15 +288,18 @@ public partial class RunnerWindow
         }
         else
         {
-            return;
+            return true;
         }
         // Only a successful call marks the text as sent. A failure stays pending and is retried on
-        // the next sync without any message.
+        // the next sync; it is shown on the step, and Finish and Close stop on it.
         if (result is { Ok: true })
         {
             step.SentNote = step.Note;
             step.SentEvidence = step.Evidence;
+            return true;
         }
+        ShowStepError(result.Error);
+        return false;
     }
 
     private async Task GoToAsync(int index)
@@ -377,7 +380,7 @@ public partial class RunnerWindow
     {
         // Sync first so the last typed note and evidence are saved and counted in the checks
         // below.
-        await SyncCurrentAsync();
+        if (!await SyncCurrentAsync()) return;
         var missing = _steps.Where(s => !s.HasVerdict).ToList();
         if (missing.Count > 0)
         {
@@ -466,7 +469,7 @@ public partial class RunnerWindow
 
     private async void Close_Click(object sender, RoutedEventArgs e)
     {
-        await SyncCurrentAsync();
+        if (!await SyncCurrentAsync()) return;
         // Asks only when something is verdicted and the run is not finished. An untouched run
         // closes without a prompt.
         if (!_finished && _steps.Any(s => s.HasVerdict)
