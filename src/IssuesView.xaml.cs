@@ -25,6 +25,10 @@ public partial class IssuesView : UserControl, IRefreshableView
     /// </summary>
     private bool _ready;
     private List<Issue> _issues = new();
+    /// <summary>
+    /// Counts reloads, so a reply that arrives after a newer request was made is dropped.
+    /// </summary>
+    private int _reloads;
 
     public IssuesView()
     {
@@ -102,7 +106,9 @@ public partial class IssuesView : UserControl, IRefreshableView
         ErrorBox.Visibility = Visibility.Collapsed;
         EmptyText.Visibility = Visibility.Collapsed;
 
+        var reload = ++_reloads;
         var result = await _api.IssuesAsync(Selected(StatusCombo), Selected(AppCombo), Selected(SeverityCombo));
+        if (reload != _reloads) return;
         BusyText.Visibility = Visibility.Collapsed;
 
         if (!result.Ok)

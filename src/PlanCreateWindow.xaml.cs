@@ -20,6 +20,10 @@ public partial class PlanCreateWindow : Window
     private readonly DispatcherTimer _debounce;
     private bool _ready;
     private bool _created;
+    /// <summary>
+    /// Counts preview requests, so a reply that arrives after a newer request was made is dropped.
+    /// </summary>
+    private int _previews;
 
     private PlanCreateWindow()
     {
@@ -93,7 +97,9 @@ public partial class PlanCreateWindow : Window
 
     private async Task RefreshPreviewAsync()
     {
+        var preview = ++_previews;
         var result = await _api.PlanPreviewAsync(Picked(AppBoxes), Picked(PriorityBoxes), Picked(SurfaceBoxes));
+        if (preview != _previews) return;
         if (!result.Ok)
         {
             PreviewText.Text = "—";

@@ -18,6 +18,10 @@ namespace NorleTro.Wpf.Views
         /// to match ActiveBtn, the only button styled PrimaryButton in the XAML.
         /// </summary>
         private string _category = "active";
+        /// <summary>
+        /// Counts reloads, so a reply that arrives after a newer request was made is dropped.
+        /// </summary>
+        private int _reloads;
 
         public PlansView()
         {
@@ -43,7 +47,9 @@ namespace NorleTro.Wpf.Views
             ErrorBox.Visibility = Visibility.Collapsed;
             EmptyState.Visibility = Visibility.Collapsed;
 
+            var reload = ++_reloads;
             var r = await _api.PlansAsync(_category);
+            if (reload != _reloads) return;
             BusyText.Visibility = Visibility.Collapsed;
             if (!r.Ok)
             {
