@@ -19,6 +19,10 @@ public partial class RunsView : UserControl, IRefreshableView
     private readonly ApiClient _api = ApiClient.Instance;
     private List<RunSummary> _runs = new();
     private bool _ready;
+    /// <summary>
+    /// Counts reloads, so a reply that arrives after a newer request was made is dropped.
+    /// </summary>
+    private int _loads;
 
     public RunsView()
     {
@@ -83,7 +87,9 @@ public partial class RunsView : UserControl, IRefreshableView
         BusyText.Visibility = Visibility.Visible;
         ErrorBox.Visibility = Visibility.Collapsed;
         EmptyState.Visibility = Visibility.Collapsed;
+        var load = ++_loads;
         ApiResult<RunsResp> resp = await _api.RunsAsync(Limit);
+        if (load != _loads) return;
         BusyText.Visibility = Visibility.Collapsed;
         if (!resp.Ok)
         {

@@ -24,6 +24,10 @@ public partial class TestCasesView : UserControl, IRefreshableView
     /// follows.
     /// </summary>
     private bool _ready;
+    /// <summary>
+    /// Counts reloads, so a reply that arrives after a newer request was made is dropped.
+    /// </summary>
+    private int _reloads;
 
     public TestCasesView()
     {
@@ -95,9 +99,11 @@ public partial class TestCasesView : UserControl, IRefreshableView
         ErrorBox.Visibility = Visibility.Collapsed;
 
         // An empty string for any filter means no restriction, matching the "All" entries.
+        var reload = ++_reloads;
         var res = await _api.FeaturesAsync(
             Selected(AppCombo), Selected(StatusCombo), Selected(PriorityCombo),
             "", SearchBox.Text.Trim());
+        if (reload != _reloads) return;
 
         BusyText.Visibility = Visibility.Collapsed;
 

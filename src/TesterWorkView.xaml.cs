@@ -34,6 +34,12 @@ public partial class TesterWorkView : UserControl, IRefreshableView
     /// starting a reload for each one.
     /// </summary>
     private bool _ready;
+    /// <summary>
+    /// Count the summary and list loads apart, since both start together, so a reply that arrives
+    /// after a newer request was made is dropped.
+    /// </summary>
+    private int _summaryLoads;
+    private int _itemLoads;
 
     public TesterWorkView()
     {
@@ -114,7 +120,9 @@ public partial class TesterWorkView : UserControl, IRefreshableView
 
     private async Task LoadSummaryAsync()
     {
+        var load = ++_summaryLoads;
         var result = await _api.TesterWorkSummaryAsync(Days);
+        if (load != _summaryLoads) return;
         if (!result.Ok)
         {
             // The chip strip is a convenience; if it cannot load, the list below
@@ -167,7 +175,9 @@ public partial class TesterWorkView : UserControl, IRefreshableView
         ErrorBox.Visibility = Visibility.Collapsed;
         EmptyState.Visibility = Visibility.Collapsed;
 
+        var load = ++_itemLoads;
         var result = await _api.TesterWorkAsync(_tester, Selected(AppCombo), Selected(StatusCombo), Days);
+        if (load != _itemLoads) return;
         BusyText.Visibility = Visibility.Collapsed;
 
         if (!result.Ok)
