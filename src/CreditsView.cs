@@ -50,6 +50,7 @@ public partial class CreditsView : UserControl, IRefreshableView
         {
             Leaderboard.ItemsSource = null;
             RecentSection.Visibility = Visibility.Collapsed;
+            NoCreditsText.Visibility = Visibility.Collapsed;
             ErrorText.Text = result.Error;
             ErrorBox.Visibility = Visibility.Visible;
             return;
