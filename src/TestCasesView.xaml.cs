@@ -98,8 +98,8 @@ public partial class TestCasesView : UserControl, IRefreshableView
         EmptyText.Visibility = Visibility.Collapsed;
         ErrorBox.Visibility = Visibility.Collapsed;
 
-        // An empty string for any filter means no restriction, matching the "All" entries.
         var reload = ++_reloads;
+        // An empty string for any filter means no restriction, matching the "All" entries.
         var res = await _api.FeaturesAsync(
             Selected(AppCombo), Selected(StatusCombo), Selected(PriorityCombo),
             "", SearchBox.Text.Trim());
