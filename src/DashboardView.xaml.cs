@@ -6,7 +6,6 @@ using System.Windows.Media;
 using NorleTro.Wpf.Models;
 using NorleTro.Wpf.Services;
 using NorleTro.Wpf.Ui;
-using Brushes = System.Windows.Media.Brushes;
 
 namespace NorleTro.Wpf.Views;
 

@@ -165,7 +165,7 @@ public partial class RunsView : UserControl, IRefreshableView
     {
         var (statusLabel, statusBrush) = r.Status.ToLowerInvariant() switch
         {
-            "in_progress" => ("In progress", (Brush)Ui.Palette.Warn),
+            "in_progress" => ("In progress", Ui.Palette.Warn),
             "passed" => ("Passed", Ui.Palette.Ok),
             "failed" => ("Failed", Ui.Palette.Bad),
             _ => (string.IsNullOrWhiteSpace(r.Status) ? "Unknown" : r.Status, Ui.Palette.Muted),

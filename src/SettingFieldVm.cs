@@ -24,7 +24,7 @@ public sealed class SettingFieldVm : Vm
             // Value actually changes.
             if (Set(ref _value, value, nameof(Value)))
             {
-                RaiseAll(new[] { nameof(BoolValue), nameof(ToggleLabel) });
+                RaiseAll(nameof(BoolValue), nameof(ToggleLabel));
             }
         }
     }
