@@ -8,10 +8,6 @@ using NorleTro.Wpf.Ui;
 
 namespace NorleTro.Wpf.Views;
 
-/// <summary>
-/// Leaderboard: each named tester's approved cases and credits earned, plus
-/// the recent awards. Read-only — credits are not awarded here.
-/// </summary>
 public sealed class CreditRowVm
 {
     public string Rank { get; init; } = "";          // medal or "#N"
@@ -32,6 +28,10 @@ public sealed class AwardVm
     public string CreditsLine { get; init; } = "";
 }
 
+/// <summary>
+/// Leaderboard: each named tester's approved cases and credits earned, plus
+/// the recent awards. Read-only — credits are not awarded here.
+/// </summary>
 public partial class CreditsView : UserControl, IRefreshableView
 {
     private readonly ApiClient _api = ApiClient.Instance;

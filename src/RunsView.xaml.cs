@@ -12,12 +12,12 @@ namespace NorleTro.Wpf.Views;
 
 public partial class RunsView : UserControl, IRefreshableView
 {
+    private readonly ApiClient _api = ApiClient.Instance;
+    private List<RunSummary> _runs = new();
     /// <summary>
     /// Set only after the combos get their starting selections. Those assignments raise
     /// SelectionChanged, and without this guard the constructor would start a load.
     /// </summary>
-    private readonly ApiClient _api = ApiClient.Instance;
-    private List<RunSummary> _runs = new();
     private bool _ready;
     /// <summary>
     /// Counts reloads, so a reply that arrives after a newer request was made is dropped.
