@@ -10,7 +10,7 @@ public sealed class StepVerdictVm
 {
     public string Label { get; init; } = "";
     public string Verdict { get; init; } = "";
-    public System.Windows.Media.Brush VerdictBrush { get; init; } = Palette.Muted;
+    public Brush VerdictBrush { get; init; } = Palette.Muted;
 }
 
 /// <summary>

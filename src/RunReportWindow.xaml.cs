@@ -19,7 +19,7 @@ public partial class RunReportWindow : Window
     private RunReportWindow(int runId)
     {
         InitializeComponent();
-        NorleTro.Wpf.Ui.DarkTitleBar.Attach(this);
+        DarkTitleBar.Attach(this);
         _runId = runId;
         Loaded += async (_, _) => await LoadAsync();
     }
